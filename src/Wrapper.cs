@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Runtime.InteropServices;
 
 namespace Ps3Interpreter
@@ -27,6 +28,15 @@ namespace Ps3Interpreter
 
         [DllImport(wrapperPath)]
         public static extern uint pam_destroy_instance(IntPtr pPam);
+
+        /// <summary>
+        /// Creates the instance only when ChecksumValidator approves the file by its MD5 digest
+        /// against one of dKeys; a file it refuses gives zero, as pam_create_instance may.
+        /// </summary>
+        public static IntPtr pam_create_checked_instance(String dllPath, IEnumerable<byte[]> dKeys)
+        {
+            return ChecksumValidator.ValidateChecksum(dllPath, dKeys) ? pam_create_instance(dllPath) : IntPtr.Zero;
+        }
 
 
         #endregion
